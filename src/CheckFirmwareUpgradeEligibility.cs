@@ -385,7 +385,7 @@ namespace CheckFirmwareUpgradeEligibility
         /// <returns></returns>
         private SqlConnection GetConectionString()
         {
-            string strConnectionstring = "Server=dbserver.example;Database=PortalDb;user id=<db-user>;password=<db-password>;";
+            string strConnectionstring = Environment.GetEnvironmentVariable("PORTALDB_CONNECTION") ?? "Server=dbserver.example;Database=PortalDb;user id=<db-user>;password=<db-password>;";
             SqlConnection con = new SqlConnection(strConnectionstring);
 
             return con;
