@@ -16,7 +16,7 @@ string[] strLines = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "LE
 string[] strColumns = strLines[0].Split(',');
 List<string[]> lstRows = strLines.Skip(1).Where(l => l.Trim() != "").Select(l => l.Split(',')).ToList();
 string[] strProcedures = { "PROC_GET_UPDATE_FIRMWARE_MACADDR", "PROC_GET_UPDATE_FIRMWARE_ACC_ZIP", "PROC_GET_UPDATE_FIRMWARE_ZIP_PHONE" };
-byte[] bytCollation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // Latin1_General_CI_AS
+byte[] bytCollation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
 
 TcpListener listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
 listener.Start();
