@@ -76,10 +76,7 @@ void Serve(TcpClient client)
                 stream.Write(bytResponse);
             }
         }
-        catch (EndOfStreamException)
-        {
-        }
-        catch (IOException)
+        catch (IOException) // the client closed the connection (EndOfStreamException is one)
         {
         }
     }
