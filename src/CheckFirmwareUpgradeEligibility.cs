@@ -132,7 +132,7 @@ namespace CheckFirmwareUpgradeEligibility
                 int length = 0;
                 string strSql = string.Empty;
                 strSql = " select PATINDEX('%[^0-9A-Fa-f]%', @MacAddress)";
-                SqlConnection conn = GetConectionString();
+                SqlConnection conn = GetConnection();
                 SqlCommand cmd = new SqlCommand(strSql, conn);
                 cmd.Parameters.AddWithValue("@MacAddress", objClsCheckLegacyWIFI.MacAddress);
                 conn.Open();
@@ -229,7 +229,7 @@ namespace CheckFirmwareUpgradeEligibility
             int eligibilityStatus = 0;
             string strEligibilityDESCStatus = string.Empty;
 
-            SqlConnection con = GetConectionString();
+            SqlConnection con = GetConnection();
 
             try
             {
@@ -277,7 +277,7 @@ namespace CheckFirmwareUpgradeEligibility
             int eligibilityStatus = 0;
             string strEligibilityDESCStatus = string.Empty;
             SqlConnection con = new SqlConnection();
-            con = GetConectionString();
+            con = GetConnection();
 
             try
             {
@@ -327,7 +327,7 @@ namespace CheckFirmwareUpgradeEligibility
             int eligibilityStatus = 0;
             string strEligibilityDESCStatus = string.Empty;
 
-            SqlConnection con = GetConectionString();
+            SqlConnection con = GetConnection();
 
             try
             {
@@ -383,7 +383,7 @@ namespace CheckFirmwareUpgradeEligibility
         /// This function is used to return a connection to the database
         /// </summary>
         /// <returns></returns>
-        private SqlConnection GetConectionString()
+        private SqlConnection GetConnection()
         {
             string strConnectionstring = Environment.GetEnvironmentVariable("PORTALDB_CONNECTION") ?? "Server=dbserver.example;Database=PortalDb;user id=<db-user>;password=<db-password>;";
             SqlConnection con = new SqlConnection(strConnectionstring);
