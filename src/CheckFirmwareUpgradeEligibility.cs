@@ -276,8 +276,7 @@ namespace CheckFirmwareUpgradeEligibility
         {
             int eligibilityStatus = 0;
             string strEligibilityDESCStatus = string.Empty;
-            SqlConnection con = new SqlConnection();
-            con = GetConnection();
+            SqlConnection con = GetConnection();
 
             try
             {
