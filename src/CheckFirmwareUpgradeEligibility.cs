@@ -109,7 +109,7 @@ namespace CheckFirmwareUpgradeEligibility
             catch (Exception exception)
             {
 
-                strEligibilityStatus = exception.Message.ToString();
+                strEligibilityStatus = exception.Message;
             }
 
             return strEligibilityStatus;
@@ -237,7 +237,7 @@ namespace CheckFirmwareUpgradeEligibility
                 sqlCmd.CommandText = "PROC_GET_UPDATE_FIRMWARE_MACADDR";
                 sqlCmd.CommandType = CommandType.StoredProcedure;
                 sqlCmd.Connection = con;
-                sqlCmd.Parameters.AddWithValue("@MAC_ADDR", objClsCheckLegacyWIFI.MacAddress.Trim().Replace("'", "''").ToString());
+                sqlCmd.Parameters.AddWithValue("@MAC_ADDR", objClsCheckLegacyWIFI.MacAddress.Trim().Replace("'", "''"));
 
                 con.Open();
                 eligibilityStatus = (int)sqlCmd.ExecuteScalar();
@@ -284,8 +284,8 @@ namespace CheckFirmwareUpgradeEligibility
                 sqlCmd.CommandText = "PROC_GET_UPDATE_FIRMWARE_ACC_ZIP";
                 sqlCmd.CommandType = CommandType.StoredProcedure;
                 sqlCmd.Connection = con;
-                sqlCmd.Parameters.AddWithValue("@ACCOUNT_NUM", objClsCheckLegacyWIFI.AccountNumber.Trim().Replace("'", "''").ToString());
-                sqlCmd.Parameters.AddWithValue("@ZIPCODE", objClsCheckLegacyWIFI.ZipCodeAccount.Trim().Replace("'", "''").ToString());
+                sqlCmd.Parameters.AddWithValue("@ACCOUNT_NUM", objClsCheckLegacyWIFI.AccountNumber.Trim().Replace("'", "''"));
+                sqlCmd.Parameters.AddWithValue("@ZIPCODE", objClsCheckLegacyWIFI.ZipCodeAccount.Trim().Replace("'", "''"));
 
 
                 con.Open();
@@ -334,8 +334,8 @@ namespace CheckFirmwareUpgradeEligibility
                 sqlCmd.CommandText = "PROC_GET_UPDATE_FIRMWARE_ZIP_PHONE";
                 sqlCmd.CommandType = CommandType.StoredProcedure;
                 sqlCmd.Connection = con;
-                sqlCmd.Parameters.AddWithValue("@ZIPCODE", objClsCheckLegacyWIFI.ZipCodePhone.Trim().Replace("'", "''").ToString());
-                sqlCmd.Parameters.AddWithValue("@PHONE_NUM", objClsCheckLegacyWIFI.PhoneNumber.Trim().Replace("'", "''").ToString().Replace("-", ""));
+                sqlCmd.Parameters.AddWithValue("@ZIPCODE", objClsCheckLegacyWIFI.ZipCodePhone.Trim().Replace("'", "''"));
+                sqlCmd.Parameters.AddWithValue("@PHONE_NUM", objClsCheckLegacyWIFI.PhoneNumber.Trim().Replace("'", "''").Replace("-", ""));
 
                 con.Open();
                 eligibilityStatus = (int)sqlCmd.ExecuteScalar();
