@@ -129,16 +129,16 @@ namespace CheckFirmwareUpgradeEligibility
             }
             else if (objClsCheckLegacyWIFI.MacAddress != "")//This checks for hex characters
             {
-                int length = 0;
+                int nonHexPosition = 0;
                 string strSql = string.Empty;
                 strSql = " select PATINDEX('%[^0-9A-Fa-f]%', @MacAddress)";
                 SqlConnection conn = GetConnection();
                 SqlCommand cmd = new SqlCommand(strSql, conn);
                 cmd.Parameters.AddWithValue("@MacAddress", objClsCheckLegacyWIFI.MacAddress);
                 conn.Open();
-                length = (int)cmd.ExecuteScalar();
+                nonHexPosition = (int)cmd.ExecuteScalar();
                 conn.Close();
-                if (length > 0)
+                if (nonHexPosition > 0)
                 {
                     //MAC contains a non-hex character
                     strInputValidation = "Your MAC address requires 12 characters, alpha and numeric.";
