@@ -130,8 +130,7 @@ namespace CheckFirmwareUpgradeEligibility
             else if (objClsCheckLegacyWIFI.MacAddress != "")//This checks for hex characters
             {
                 int nonHexPosition = 0;
-                string strSql = string.Empty;
-                strSql = " select PATINDEX('%[^0-9A-Fa-f]%', @MacAddress)";
+                string strSql = " select PATINDEX('%[^0-9A-Fa-f]%', @MacAddress)";
                 SqlConnection conn = GetConnection();
                 SqlCommand cmd = new SqlCommand(strSql, conn);
                 cmd.Parameters.AddWithValue("@MacAddress", objClsCheckLegacyWIFI.MacAddress);
